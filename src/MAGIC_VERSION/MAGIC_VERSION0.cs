@@ -236,6 +236,8 @@ namespace MAGIC_VERSION
 
             BNO_update.isReadRunProcess = true;
             STM_update.isReadRunProcess = true;
+            InitIni();
+            label1.Text = strFmTitle[(int)fromSet.titleState];
             GetStmFile();
             ctn_timer.Enabled = true;
         }
@@ -458,6 +460,10 @@ namespace MAGIC_VERSION
                             // Overwrites the command byte so this reply does not match any case if
                             // the handler runs again before a new read.
                             HIDRxBuffer[1] = 0xFF;                            
+                            if (!fromSet.IsCheckVersion || versionCode < versionStdCode)
+                            {
+                                BNOUpgrade();
+                            }
                         }
                         catch
                         {
@@ -1862,7 +1868,7 @@ namespace MAGIC_VERSION
                 mUSBExit = false;
                 HID_connected.Open = true;
                 ptbUSBFlag.BackgroundImage = MAGIC_VERSION.Properties.Resources.open;
-                lbDEVctn.ForeColor = Color.FromArgb(1, 102, 255, 161);
+                lbDEVctn.ForeColor = Color.FromArgb(255, 102, 255, 161);
                 lbDEVctn.Text = "设备连接成功";
                 ctn_timer.Enabled = false;
                 // Pauses 1.5 s on the UI thread after opening, before the read thread starts.
@@ -1900,7 +1906,7 @@ namespace MAGIC_VERSION
                 lbBNOVer.Text = "陀螺仪版本:";
                 lbDeviceName.Text = "设备名称";
                 ptbUSBFlag.BackgroundImage = MAGIC_VERSION.Properties.Resources.close;
-                lbDEVctn.ForeColor = Color.FromArgb(1, 230, 57, 48);
+                lbDEVctn.ForeColor = Color.FromArgb(255, 230, 57, 48);
                 lbDEVctn.Text = "请插入设备";
                 lbSNRx0.Text = "设备信息：";
                 hidString = "";
@@ -1947,7 +1953,7 @@ namespace MAGIC_VERSION
             this.lbDEVctn.AutoSize = true;
             this.lbDEVctn.BackColor = System.Drawing.Color.Transparent;
             this.lbDEVctn.Font = new System.Drawing.Font("微软雅黑", 9F);
-            this.lbDEVctn.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(1)))), ((int)(((byte)(230)))), ((int)(((byte)(57)))), ((int)(((byte)(48)))));
+            this.lbDEVctn.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(255)))), ((int)(((byte)(230)))), ((int)(((byte)(57)))), ((int)(((byte)(48)))));
             this.lbDEVctn.Location = new System.Drawing.Point(40, 142);
             this.lbDEVctn.Name = "lbDEVctn";
             this.lbDEVctn.Size = new System.Drawing.Size(68, 17);
@@ -1959,7 +1965,7 @@ namespace MAGIC_VERSION
             this.lbSNRx0.AutoSize = true;
             this.lbSNRx0.BackColor = System.Drawing.Color.Transparent;
             this.lbSNRx0.Font = new System.Drawing.Font("微软雅黑", 9F);
-            this.lbSNRx0.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(1)))), ((int)(((byte)(230)))), ((int)(((byte)(57)))), ((int)(((byte)(48)))));
+            this.lbSNRx0.ForeColor = System.Drawing.Color.FromArgb(((int)(((byte)(255)))), ((int)(((byte)(230)))), ((int)(((byte)(57)))), ((int)(((byte)(48)))));
             this.lbSNRx0.Location = new System.Drawing.Point(20, 234);
             this.lbSNRx0.Name = "lbSNRx0";
             this.lbSNRx0.Size = new System.Drawing.Size(233, 17);
@@ -2326,7 +2332,7 @@ namespace MAGIC_VERSION
                         lbBNOVer.Text = "陀螺仪版本:";
                         lbDeviceName.Text = "设备名称";
                         ptbUSBFlag.BackgroundImage = MAGIC_VERSION.Properties.Resources.close;
-                        lbDEVctn.ForeColor = Color.FromArgb(1, 230, 57, 48);
+                        lbDEVctn.ForeColor = Color.FromArgb(255, 230, 57, 48);
                         lbDEVctn.Text = "请插入设备";
                         lbSNRx0.Text = "设备信息：";
                         hidString = "";
