@@ -121,7 +121,7 @@ static int section_end(const ini_t *ini, int body)
 static int find_key(const ini_t *ini, int body, const char *key)
 {
     const char *k, *ke, *v, *ve;
-    for (int i = body; i < section_end(ini, body); i++)
+    for (int i = body, end = section_end(ini, body); i < end; i++)
         if (entry_of(ini, i, &k, &ke, &v, &ve) && same(k, ke, key))
             return i;
     return -1;
@@ -218,7 +218,7 @@ int GetPrivateProfileSection(const char *section, char *buffer, int size, const 
     int length = 0;
     load(&ini, file);
     int body = find_section(&ini, section);
-    for (int i = body; body >= 0 && i < section_end(&ini, body); i++)
+    for (int i = body, end = body < 0 ? body : section_end(&ini, body); i < end; i++)
     {
         if (entry_of(&ini, i, &k, &ke, &v, &ve))
         {
