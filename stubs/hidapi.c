@@ -14,6 +14,7 @@
  * mode) and sensor.bin (gyroscope image). Packets are checked with the CRC-8 of CRC8_16
  * (polynomial 0x07, initial value 0).
  *
+ * hid_error gives the library's own text, which the caller reads and does not free.
  * Handles are small numbers, not addresses. A handle dies when the device is unplugged or
  * re-enumerates (jump to update mode, back to normal mode); calls on it then return -1.
  * Replies are 64-byte reports with byte 0 = 0x08 and byte 1 = the command answered; like a real
@@ -328,7 +329,7 @@ static void update_command(const unsigned char *d, int length)
         break;
     }
     case 0x89:
-        if (main_fw.started && main_fw.received == main_fw.length)
+        if (main_fw.started && main_fw.received == main_fw.length && crc8(d, 5) == d[5])
         {
             save_image("firmware.bin", &main_fw);
             reenumerate();
@@ -447,4 +448,13 @@ int hid_get_product_string(void *device, wchar_t *string, size_t maxlen)
     }
     pthread_mutex_unlock(&lock);
     return result;
+}
+
+const wchar_t *hid_error(void *device)
+{
+    const wchar_t *text;
+    pthread_mutex_lock(&lock);
+    text = live_slot(device) >= 0 ? L"Success" : L"Device not open";
+    pthread_mutex_unlock(&lock);
+    return text;
 }

@@ -1,6 +1,7 @@
 namespace MAGIC_VERSION.Tests
 {
     using System.IO;
+    using System.Threading;
     using Xunit;
 
     public class DeviceTests
@@ -20,6 +21,20 @@ namespace MAGIC_VERSION.Tests
                 Assert.Equal("设备名称：Controller", app.Text("lbDeviceName"));
                 Assert.Equal("设备信息：SN0123456789ABCDEFGHIJKLMNOP", app.Text("lbSNRx0"));
                 Assert.Equal("设备连接成功，当前程序已是最新版本无需升级", app.Text("lbDEVctn"));
+            }
+        }
+
+        [Fact]
+        public void OtherProductNameReleasesTheDevice()
+        {
+            App.Bin(560);
+            using (App app = new App())
+            {
+                app.Device("product=Gamepad");
+                app.Start();
+                app.WaitText("lbDeviceName", "设备名称：Gamepad");
+                Thread reader = app.OnUI(f => f.mUSBRead_Thread);
+                Assert.True(reader.Join(5000));
             }
         }
 

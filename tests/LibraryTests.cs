@@ -2,6 +2,7 @@ namespace MAGIC_VERSION.Tests
 {
     using System;
     using System.IO;
+    using System.Runtime.InteropServices;
     using System.Text;
     using HID_Process;
     using Xunit;
@@ -14,6 +15,14 @@ namespace MAGIC_VERSION.Tests
             byte[] data = Encoding.ASCII.GetBytes("123456789?");
             Assert.Equal(0xF4, new CRC8_16().Get_Crc8(data, 9));
             Assert.Equal(0x00, new CRC8_16().Get_Crc8(data, 0));
+        }
+
+        [Fact]
+        public void HidErrorLeavesTheTextToTheLibrary()
+        {
+            IntPtr error = HIDAPI.hidError(IntPtr.Zero);
+            Assert.Equal(error, HIDAPI.hidError(IntPtr.Zero));
+            Assert.Equal('D', (char)Marshal.ReadInt32(error));
         }
 
         [Fact]

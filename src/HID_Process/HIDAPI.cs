@@ -58,10 +58,10 @@ namespace HID_Process
         [DllImport("hidapi.dll", EntryPoint="hid_close", CallingConvention=CallingConvention.Cdecl)]
         public static extern void hidClose(IntPtr device);
         /// <summary>
-        /// Marshalling the returned pointer as string makes the runtime free native memory it does
-        /// not own.
+        /// The returned wide string belongs to the library, so it comes back as a pointer that the
+        /// caller reads (Marshal.PtrToStringUni on Windows) and never frees.
         /// </summary>
-        [DllImport("hidapi.dll", CharSet=CharSet.Auto, EntryPoint="hid_error")]
-        public static extern string hidError(IntPtr device);
+        [DllImport("hidapi.dll", CallingConvention=CallingConvention.Cdecl, EntryPoint="hid_error")]
+        public static extern IntPtr hidError(IntPtr device);
     }
 }

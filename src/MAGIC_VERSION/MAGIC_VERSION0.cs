@@ -557,9 +557,9 @@ namespace MAGIC_VERSION
             {
 
                 Reg_Byte[w + 5] = msg.data[w];
-                u08 = w + 5;
+                u08 = w + 6;
             }
-            Reg_Byte[u08 + 1] = CRC.Get_Crc8(Reg_Byte, (ushort)u08);
+            Reg_Byte[u08] = CRC.Get_Crc8(Reg_Byte, (ushort)u08);
 
 
             // Nothing is written unless the device is open. The result is then false.
@@ -923,19 +923,20 @@ namespace MAGIC_VERSION
         /// </summary>
         private void HIDDFU_FormClosing(object sender, FormClosingEventArgs e)
         {
-            // The handle is closed before hidExit shuts down the HID library. The read thread is
-            // told to exit and then aborted, since it may be blocked inside a read.
+            // The read thread is told to exit, aborted, since it may be waiting on this thread, and
+            // waited for. Only then is the handle closed before hidExit shuts down the HID library.
+            ReadThread_Exit();// 退出线程
+            if (mUSBRead_Thread != null)
+            {
+                mUSBRead_Thread.Abort();
+                mUSBRead_Thread.Join();
+            }
             if (HID_connected.Open)// 判读现在是不是连接的，如果是就断开
             {
                 HIDAPI.hidClose(CurUSBDevice);
                 HID_connected.Open = false;
             }
             HIDAPI.hidExit();
-            ReadThread_Exit();// 退出线程
-            if (mUSBRead_Thread != null)
-            {
-                mUSBRead_Thread.Abort();
-            }
 
         }
 
@@ -1119,7 +1120,7 @@ namespace MAGIC_VERSION
             // Only the bytes after the CRC are zero-filled, so short final chunks do not carry
             // data left over from the previous packet.
             i = lenDate + 1;
-            for (; i < 24; i++)
+            for (; i < 25; i++)
             {
                 SNWrBuffer[7 + i] = 0x00;
             }
@@ -1581,7 +1582,7 @@ namespace MAGIC_VERSION
             HIDSedBuff[3] = 0x00;
             HIDSedBuff[4] = 0x00;
             HIDSedBuff[5] = CRC.Get_Crc8(HIDSedBuff, (0 + 5));
-            for (int i = 5; i < HIDSedBuff.Length; i++)
+            for (int i = 6; i < HIDSedBuff.Length; i++)
             {
                 HIDSedBuff[i] = 0xff;
             }
@@ -1705,7 +1706,8 @@ namespace MAGIC_VERSION
                         STM_update.isUpdateSuccess = true;
                         
                             STM_update.isendUpdate = true;
-                       
+                        br.Close();
+                        streamReader.Close();
                         return;
                         
                     case 5:
@@ -1723,10 +1725,14 @@ namespace MAGIC_VERSION
                                     STM_update.isUpdateSuccess = false;
 
                                     STM_update.isendUpdate = true;
+                                    br.Close();
+                                    streamReader.Close();
                                     return;
                                 case 0x83:
                                     STM_update.isUpdateSuccess = false;
                                     STM_update.isendUpdate = true;
+                                    br.Close();
+                                    streamReader.Close();
                                     return;
                             }
 
@@ -1845,7 +1851,7 @@ namespace MAGIC_VERSION
                 CurUSBDevice = HIDAPI.hidOpen((ushort)VENDOR_ID, (ushort)PRODUCT_ID, null);
                 // A zero handle means no device with this vendor and product ID was opened, so the
                 // library is shut down again.
-                if (CurUSBDevice.ToInt32() != 0)
+                if (CurUSBDevice != IntPtr.Zero)
                 {
                     return true;
                 }
@@ -1883,7 +1889,8 @@ namespace MAGIC_VERSION
                 lbDeviceName.Text = "设备名称：" + hidString;
                 // The product string decides the path. "Controller" in normal mode reads the
                 // serial. "DEVICE" is update mode and starts the firmware transfer at once. Any
-                // other name is treated as not connected.
+                // other name is treated as not connected: the read thread is stopped and the
+                // handle closed.
                 if (hidString.Contains("Controller") || hidString.Contains("controller"))
                 {
                     Thread.Sleep(300);
@@ -1897,6 +1904,9 @@ namespace MAGIC_VERSION
                 }
                 else
                 {
+                    mUSBRead_Thread.Abort();
+                    mUSBRead_Thread.Join();
+                    HIDAPI.hidClose(CurUSBDevice);
                     HID_connected.Open = false;
                 }
             }
@@ -2324,6 +2334,7 @@ namespace MAGIC_VERSION
                         if (mUSBRead_Thread != null)
                         {
                             mUSBRead_Thread.Abort();
+                            mUSBRead_Thread.Join();
                         }
                         mHidInitFlag = true;
                         HIDAPI.hidClose(CurUSBDevice);
