@@ -1923,7 +1923,7 @@ namespace MAGIC_VERSION
             }
         }
 
-        #region 自动连接 TOW
+        #region 自动连接
         protected override void Dispose(bool disposing)
         {
             if (disposing && components != null)
@@ -2124,7 +2124,7 @@ namespace MAGIC_VERSION
         
         private System.ComponentModel.IContainer components;
         #endregion
-        #region 拖动无边框窗体 FOUR
+        #region 拖动无边框窗体
 
         private int currentXPosition;
         private int currentYPosition;//鼠标的x,y轴   
