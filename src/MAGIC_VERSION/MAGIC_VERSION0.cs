@@ -500,8 +500,8 @@ namespace MAGIC_VERSION
             }
             // Layout: report ID 0x06, command 0x76 (IAPUPDATA_CMD), then 0x00 0x06, the same
             // two-byte length the other 6-byte commands carry. There is no CRC byte here.
-            pcwrBuffer[0] = 0x06;// write Report ID 
-            pcwrBuffer[1] = 0x76;
+            pcwrBuffer[0] = HID_WRITE_ID;// write Report ID 
+            pcwrBuffer[1] = IAPUPDATA_CMD;
             pcwrBuffer[2] = 0x00;
             pcwrBuffer[3] = 0x06;
             pcwrBuffer[4] = 0x00;
@@ -836,7 +836,7 @@ namespace MAGIC_VERSION
             EarseSN();
 
             Thread.Sleep(100);
-            HIDSedBuff[0] = 0x06;
+            HIDSedBuff[0] = HID_WRITE_ID;
             HIDSedBuff[1] = GET_FLASH_SN_CMD;
             HIDSedBuff[2] = 0x00;
             HIDSedBuff[3] = 32;
@@ -877,7 +877,7 @@ namespace MAGIC_VERSION
             {
                 HIDSedBuff[i] = 0x00;
             }
-            HIDSedBuff[0] = 0x06;
+            HIDSedBuff[0] = HID_WRITE_ID;
             HIDSedBuff[1] = GET_FLASH_SN_CMD;
             HIDSedBuff[2] = 0x00;
             HIDSedBuff[3] = 6;
@@ -900,7 +900,7 @@ namespace MAGIC_VERSION
             {
                 HIDSedBuff[i] = 0x00;
             }
-            HIDSedBuff[0] = 0x06;
+            HIDSedBuff[0] = HID_WRITE_ID;
             HIDSedBuff[1] = GET_FLASH_SN_CMD;
             HIDSedBuff[2] = 0x00;
             HIDSedBuff[3] = 32;
