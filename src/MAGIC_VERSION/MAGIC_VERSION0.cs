@@ -339,7 +339,7 @@ namespace MAGIC_VERSION
                             // check that the device is still present.
                             if (HID_connected.ConnectCount == 50)
                             {
-                                HID_connected.isReadDate = (HID_connected.GetCount > 2) ? (true):(false);
+                                HID_connected.isReadDate = HID_connected.GetCount > 2;
                                 HID_connected.ConnectCount = 0;
                                 HID_connected.GetCount = 0;
                             }
@@ -538,7 +538,6 @@ namespace MAGIC_VERSION
         /// </summary>
         public bool writeProcess(HID_SedStruct msg)
         {
-            CRC8_16 CRC = new CRC8_16();
             byte[] Reg_Byte = new byte[32];
             int u08 = 5;
             int rc3 = 0;
@@ -829,8 +828,6 @@ namespace MAGIC_VERSION
         {
             byte[] HIDSedBuff = new byte[32];
 
-            int SendLen = SN_SedBuff.Length;
-            CRC8_16 CRC = new CRC8_16();
             // The stored serial is erased first, with a 100 ms pause before the new one is
             // written.
             EarseSN();
@@ -871,8 +868,6 @@ namespace MAGIC_VERSION
         private void EarseSN()
         {
             byte[] HIDSedBuff = new byte[32];
-            byte[] releseData = new byte[2];
-            CRC8_16 CRC = new CRC8_16();
             for (int i = 6; i < 32; i++)
             {
                 HIDSedBuff[i] = 0x00;
@@ -893,7 +888,6 @@ namespace MAGIC_VERSION
         {
             byte[] HIDSedBuff = new byte[32];
             byte[] LenByte = BitConverter.GetBytes((UInt16)32);
-            CRC8_16 CRC = new CRC8_16();
             // Resets the receive state so the next serial reply is taken as the first part.
             SNstate = SNRxState.SNRxWite;//等待读数据
             for (int i = 6; i < 32; i++)
@@ -1095,7 +1089,7 @@ namespace MAGIC_VERSION
             }
             else
             {
-                lenDate =(int)BNO_DFU_Arr.Length - (int)offsetDate;
+                lenDate = BNO_DFU_Arr.Length - (int)offsetDate;
             }
             
             SNWrBuffer[0] = HID_WRITE_ID;
@@ -1528,7 +1522,7 @@ namespace MAGIC_VERSION
 
         public bool sendDFUFileSizeCmd(int LENGTH)
         {
-            byte[] LENGTH_Buff = new byte[4];
+            byte[] LENGTH_Buff;
             bool sendOk = false;
            
 
@@ -1617,10 +1611,9 @@ namespace MAGIC_VERSION
                 return;
             }
             FileStream stmFS = new FileStream(STMfilename, FileMode.Open, FileAccess.Read);
-            StreamReader streamReader = new StreamReader(STMfilename);
 
-            LENGTH = (int)((new BinaryReader(stmFS)).BaseStream.Length);
-            byte[] reseverData = new byte[(64-8)];
+            LENGTH = (int)stmFS.Length;
+            byte[] reseverData;
             //        0   1            2         3      4      5     6   7   8     9    10.....62   63
             //  USB_ID  CMD         NUM      COUT0  COUT1     NewSN  CRC8
             //ID命令  长  包个数          数据     
@@ -1707,7 +1700,6 @@ namespace MAGIC_VERSION
                         
                             STM_update.isendUpdate = true;
                         br.Close();
-                        streamReader.Close();
                         return;
                         
                     case 5:
@@ -1726,13 +1718,11 @@ namespace MAGIC_VERSION
 
                                     STM_update.isendUpdate = true;
                                     br.Close();
-                                    streamReader.Close();
                                     return;
                                 case 0x83:
                                     STM_update.isUpdateSuccess = false;
                                     STM_update.isendUpdate = true;
                                     br.Close();
-                                    streamReader.Close();
                                     return;
                             }
 
