@@ -91,7 +91,7 @@ namespace MAGIC_VERSION
         /// Writes to the Path file, creating it or the section if absent; a null value deletes the
         /// key.
         /// </summary>
-        public void Writue(string section, string key, string value)
+        public void WriteValue(string section, string key, string value)
         {
             WritePrivateProfileString(section, key, value, this.sPath);
         }

@@ -137,22 +137,22 @@ namespace MAGIC_VERSION
                 stream.WriteLine(" ");
                 stream.Close();
                 for (int i=0;i< strFmTitle.Length;i++) {
-                    myini.Writue("FormTitle", "Title" + i, strFmTitle[i]);
+                    myini.WriteValue("FormTitle", "Title" + i, strFmTitle[i]);
                 }
 
-                myini.Writue("StartupSettings", "IsCheckVersion", fromSet.IsCheckVersion.ToString());
+                myini.WriteValue("StartupSettings", "IsCheckVersion", fromSet.IsCheckVersion.ToString());
                 fromSet.IsCheckVersion = true;
 
                 fromSet.titleState = TitleState.Gamepad;
                 fromSet.VersionAPP = "0503";
                 fromSet.VersionBNO = "11002";
 
-                myini.Writue("StartupSettings", "VersionAPP", fromSet.VersionAPP);
-                myini.Writue("StartupSettings", "VersionBNO", fromSet.VersionBNO);
-                myini.Writue("StartupSettings", "TitleSet", "Title0");
+                myini.WriteValue("StartupSettings", "VersionAPP", fromSet.VersionAPP);
+                myini.WriteValue("StartupSettings", "VersionBNO", fromSet.VersionBNO);
+                myini.WriteValue("StartupSettings", "TitleSet", "Title0");
           
-                myini.Writue("Version information", "Version", strVersion);
-                myini.Writue("Version information", "Data", endTime);
+                myini.WriteValue("Version information", "Version", strVersion);
+                myini.WriteValue("Version information", "Data", endTime);
             }
             else
             {
