@@ -539,7 +539,7 @@ namespace MAGIC_VERSION
         public bool writeProcess(HID_SedStruct msg)
         {
             byte[] Reg_Byte = new byte[32];
-            int u08 = 5;
+            int crcIndex = 5;
             int rc3 = 0;
 
 
@@ -556,9 +556,9 @@ namespace MAGIC_VERSION
             {
 
                 Reg_Byte[w + 5] = msg.data[w];
-                u08 = w + 6;
+                crcIndex = w + 6;
             }
-            Reg_Byte[u08] = CRC.Get_Crc8(Reg_Byte, (ushort)u08);
+            Reg_Byte[crcIndex] = CRC.Get_Crc8(Reg_Byte, (ushort)crcIndex);
 
 
             // Nothing is written unless the device is open. The result is then false.
@@ -1183,7 +1183,7 @@ namespace MAGIC_VERSION
             byte[] RxBuffer = new byte[64]; //读取缓冲区
             byte Getcount = 8;
             byte getF = 0x83;
-            byte getOk = 0x40;
+            byte getRefused = 0x40;
             byte setOk = 0x01;
             bool isreceive = false;
             do
@@ -1217,7 +1217,7 @@ namespace MAGIC_VERSION
                             }
                             else
                             {
-                                result = getOk;
+                                result = getRefused;
                                 return result;
                             }
                         }
@@ -1345,57 +1345,57 @@ namespace MAGIC_VERSION
         /// <summary>
         /// Runs on its own thread as a state machine. 0 sends start, 1 sends data chunks, 2 sends
         /// end, 4 reports success, and 5 waits for the ack and then moves to the step saved in
-        /// count10. The loop only ends through a return.
+        /// nextStep. The loop only ends through a return.
         /// </summary>
         public void BNO_ProcessState()
         {
             uint offsetDate = 0;
             BNO_DFU BNO_DFU_Arr = new BNO_DFU();
 
-            int LTimeCounting = 0;
+            int step = 0;
 
-            int count10 = 0;
+            int nextStep = 0;
             bool isReadResponse = false;
-            int Arrcount = BNO_DFU_Arr.BNO_DFU_Arr.Length / 100;
+            int bytesPerPercent = BNO_DFU_Arr.BNO_DFU_Arr.Length / 100;
             while (true)
             {
-                switch (LTimeCounting)
+                switch (step)
                 {
                     case 0://启动设置从机
                             {
                                 sendBNOStartCmd(BNO_DFU_Arr.BNO_DFU_Arr.Length);
-                                count10 = 1;
-                                LTimeCounting = 5;
+                                nextStep = 1;
+                                step = 5;
                             }
                         break;
                     case 1:// 传输数据包每包24个数据
                         {
                             if (offsetDate < BNO_DFU_Arr.BNO_DFU_Arr.Length)
                             {
-                                count10 = 1;
-                                LTimeCounting = 5;
+                                nextStep = 1;
+                                step = 5;
                             }
                             else
                             {
-                                count10 = 2;
-                                LTimeCounting = 2;
+                                nextStep = 2;
+                                step = 2;
                                 // The image is fully sent, so the end command is issued without
                                 // another ack wait.
                                 continue;
                             }
                             sendBNOSengCmd(offsetDate, BNO_DFU_Arr.BNO_DFU_Arr);
                             offsetDate += 24;
-                            // Progress is a percentage. Arrcount is one hundredth of the image
-                            // length. For example, a 10000-byte image gives Arrcount 100, and
-                            // offset 2400 gives 24.
-                            BNO_update.pb100 = (byte)(offsetDate / Arrcount);
+                            // Progress is a percentage. bytesPerPercent is one hundredth of the
+                            // image length. For example, a 10000-byte image gives bytesPerPercent
+                            // 100, and offset 2400 gives 24.
+                            BNO_update.pb100 = (byte)(offsetDate / bytesPerPercent);
                             break;
                         }
                     case 2:
                         {
                             sendBNOEndCmd();
-                            count10 = 4;
-                            LTimeCounting = 5;
+                            nextStep = 4;
+                            step = 5;
                             isReadResponse = true;
 
                         }
@@ -1419,7 +1419,7 @@ namespace MAGIC_VERSION
 
                                     // On acknowledgement, moves to the step chosen before the
                                     // wait.
-                                    LTimeCounting = count10;
+                                    step = nextStep;
                                     break;
                                 case 0x40:
                                     BNO_update.isUpdateSuccess = false;
@@ -1624,27 +1624,27 @@ namespace MAGIC_VERSION
             wcmd.LEN = 0x40;
             wcmd.COUNT0 = 0x00;
             wcmd.COUNT1 = 0x00;
-          int LTimeCounting = 0;
-            int count10 = 0;
+          int step = 0;
+            int nextStep = 0;
             bool isReadResponse = false;
             // One hundredth of the file length, used as the divisor for the progress percentage. A
             // 5600-byte file gives 56, so after 2800 bytes the bar reads 50.
-            int Arrcount= LENGTH/100;
+            int bytesPerPercent= LENGTH/100;
             while (true)
             {
-                switch (LTimeCounting)
+                switch (step)
                 {
                     case 0:
                         sendDFUStartCmd();
-                        count10 = 1;
-                        LTimeCounting = 5;
+                        nextStep = 1;
+                        step = 5;
 
                         break;
                     case 1:
                         sendDFUFileSizeCmd(LENGTH);
 
-                        count10 = 2;
-                        LTimeCounting = 5;
+                        nextStep = 2;
+                        step = 5;
                         break;
                     case 2:
                         Thread.Sleep(3);
@@ -1652,15 +1652,15 @@ namespace MAGIC_VERSION
                         // they fill bytes 5..60. Bytes 61..62 stay 0xFF and byte 63 holds the CRC.
                         reseverData=br.ReadBytes(56);              
                         offsetDate += (uint)reseverData.Length;
-                        STM_update.pb100 = (byte)(offsetDate / Arrcount);
+                        STM_update.pb100 = (byte)(offsetDate / bytesPerPercent);
                         // A full 56-byte read means more data may follow. A shorter read,
                         // including 0 bytes when the file length is an exact multiple of 56, is
                         // sent as the final packet.
                         if (reseverData.Length == (56))
                         {
                             WriteDFUProcess(wcmd, reseverData);
-                            count10 = 2;
-                            LTimeCounting = 5;
+                            nextStep = 2;
+                            step = 5;
                         }
                         else if (reseverData.Length < 56)
                         {
@@ -1668,10 +1668,10 @@ namespace MAGIC_VERSION
                             // the final packet apart without a separate count.
                             wcmd.COUNT0 = (byte)(wcmd.COUNT0|0x80);
                             WriteDFUProcess(wcmd, reseverData);
-                            count10 = 3;
-                            LTimeCounting = 5;
+                            nextStep = 3;
+                            step = 5;
                             // Goes straight to the acknowledgement wait without advancing the
-                            // packet counter. After the ack, count10 = 3 leads to the end command.
+                            // packet counter. After the ack, nextStep = 3 leads to the end command.
                             continue;
                         }
                         // COUNT0:COUNT1 is a 16-bit big-endian packet number. After 0x00FF comes
@@ -1690,9 +1690,9 @@ namespace MAGIC_VERSION
                     case 3:
                         Thread.Sleep(20);
                         sendDFUEndCmd();
-                        count10 = 4;
+                        nextStep = 4;
                         // After the end command there is no ack wait; it goes straight to success.
-                        LTimeCounting = 4;
+                        step = 4;
                         isReadResponse = true;
                         break;
                     case 4:
@@ -1711,7 +1711,7 @@ namespace MAGIC_VERSION
                                 case 1:
 
 
-                                    LTimeCounting = count10;
+                                    step = nextStep;
                                     break;
                                 case 0x40:
                                     STM_update.isUpdateSuccess = false;
