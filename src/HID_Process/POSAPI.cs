@@ -11,16 +11,16 @@ namespace HID_Process
     {
         public const string LIB_NAME = "odometrydll";
 
-        [DllImport("odometrydll", EntryPoint="InitVO")]
+        [DllImport(LIB_NAME, EntryPoint="InitVO")]
         public static extern void InitVO(int type, out int result);
         /// <summary>
         /// ReadXYZ gives the current position; ReadXYZIncre gives the change in position.
         /// </summary>
-        [DllImport("odometrydll", EntryPoint="ReadXYZ")]
+        [DllImport(LIB_NAME, EntryPoint="ReadXYZ")]
         public static extern void ReadXYZ(out double x, out double y, out double z);
-        [DllImport("odometrydll", EntryPoint="ReadXYZIncre")]
+        [DllImport(LIB_NAME, EntryPoint="ReadXYZIncre")]
         public static extern void ReadXYZIncre(out double x, out double y, out double z);
-        [DllImport("odometrydll", EntryPoint="ReleaseVO")]
+        [DllImport(LIB_NAME, EntryPoint="ReleaseVO")]
         public static extern void ReleaseVO();
         [DllImport("kernel32", SetLastError=true)]
         private static extern bool FreeLibrary(IntPtr hModule);
